@@ -51,13 +51,9 @@ namespace Dsl.Demo
             compiler.Parameters.Pipeline = new CompileToFile();
             compiler.Parameters.Input.Add(new FileInput(file));
             compiler.Parameters.OutputType = CompilerOutputType.Library;
-            Assembly a;
             foreach (var reference in _references)
             {
-                // Each reference passes through Boo's runtime coercion before it is added to the
-                // compiler parameters.
-                a = (Assembly)Boo.Lang.Runtime.RuntimeServices.Coerce(reference, typeof(Assembly));
-                compiler.Parameters.References.Add(a);
+                compiler.Parameters.References.Add(reference);
             }
             CompilerPipeline pipeline = compiler.Parameters.Pipeline;
             // Inserted at index 1 so the step runs right after parsing, before later steps bind
@@ -167,14 +163,13 @@ namespace Dsl.Demo
             // list is cleared, so the script's own methods and fields become class members.
             foreach (var member in m.Members)
             {
-                TypeMember node = (TypeMember)Boo.Lang.Runtime.RuntimeServices.Coerce(member, typeof(TypeMember));
-                moduleClass.Members.Add(node);
+                moduleClass.Members.Add(member);
             }
             // Each configured namespace becomes an import, so scripts can name those types without
             // qualifying them.
             foreach (var ns in _namespaces)
             {
-                m.Imports.Add(new Import() { Namespace = (string)Boo.Lang.Runtime.RuntimeServices.Coerce(ns, typeof(string)) });
+                m.Imports.Add(new Import() { Namespace = ns });
             }
             m.Members.Clear();
             m.Members.Add(moduleClass);
